@@ -15,7 +15,7 @@ namespace So2rCommon
 
     public sealed class AudioConfig
     {
-        public enum Mp3EncodingMode { CBR, VBR }
+        public enum Mp3EncodingMode { Cbr, Vbr }
 
         /// <summary>
         /// Fixed rate for network streams, independent of the configurable SampleRate used for
@@ -109,7 +109,7 @@ namespace So2rCommon
         /// <summary>
         /// Mp3BitrateKbps applies to CBR and Mp3VbrQuality to VBR.
         /// </summary>
-        public Mp3EncodingMode Mp3Mode { get; set; } = Mp3EncodingMode.CBR;
+        public Mp3EncodingMode Mp3Mode { get; set; } = Mp3EncodingMode.Cbr;
         public int Mp3BitrateKbps { get; set; } = 64;
         public int Mp3VbrQuality { get; set; } = 5;
 

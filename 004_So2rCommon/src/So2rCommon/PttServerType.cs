@@ -6,6 +6,6 @@ namespace So2rCommon
     public enum PttServerType
     {
         Rigctld,
-        Esp32
+        Esp32Server
     }
 }
