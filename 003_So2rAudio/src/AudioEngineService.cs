@@ -119,7 +119,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
             // Set after Play, so the first few buffers may use the provider's default mode before
             // switching to A only.
             if (_cfg.SingleRadioMode)
-                _provider.RxMode = RxAudioMode.ListenA;
+                _provider.RxMode = RxAudioMode.Rx1Mono;
         }
         catch (Exception ex)
         {
@@ -184,7 +184,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
             
             // Set initial mode if in single radio mode
             if (_cfg.SingleRadioMode)
-                _provider.RxMode = RxAudioMode.ListenA;
+                _provider.RxMode = RxAudioMode.Rx1Mono;
 
             // Setup TX audio if enabled
             if (_cfg.EnableTxAudio)

@@ -516,7 +516,7 @@ public sealed class NetworkTxAudioManager : IDisposable, IAsyncDisposable
                 radio1GetsMic = true;
                 radio2GetsMic = true;
             }
-            else if (ptt == PttState.Active)
+            else if (ptt == PttState.On)
             {
                 if (focus == TxFocus.Radio1)
                 {

@@ -1,5 +1,4 @@
 using NAudio.Wave;
-using So2rControl = So2rCommon.So2rControl;
 
 namespace So2rAudio;
 
@@ -322,11 +321,11 @@ internal sealed class So2rOutputProvider : ISampleProvider
         }
 
         // Process noise reduction on mono buffers only if that channel is heard in the current mode
-        if (parameters.RxMode is not So2rControl.RxAudioMode.RAudioOnly)
+        if (parameters.RxMode is not So2rControl.RxAudioMode.Rx2Mono)
         {
             _nrA.Process(sourceA, numFrames);
         }
-        if (parameters.RxMode is not So2rControl.RxAudioMode.LAudioOnly)
+        if (parameters.RxMode is not So2rControl.RxAudioMode.Rx1Mono)
         {
             _nrB.Process(sourceB, numFrames);
         }

@@ -138,9 +138,9 @@ public sealed class TxAudioEngine : IDisposable
 
     public void SetFocus(TxFocus focus) => _router.SetFocus(focus);
     /// <summary>
-    /// Every PTT-on maps to TxA; which radio actually plays is chosen by focus inside the router.
+    /// Every PTT-on maps to On; which radio actually plays is chosen by focus inside the router.
     /// </summary>
-    public void SetPtt(bool on) => _router.SetPtt(on ? PttState.TxA : PttState.Idle);
+    public void SetPtt(bool on) => _router.SetPtt(on ? PttState.On : PttState.Off);
     public void SetMicGain(float gain) => _dsp.SetGain(gain);
     public float MicVu => _micVu;
     public float DvkVu => _voiceKeyer?.DvkVu ?? 0f;

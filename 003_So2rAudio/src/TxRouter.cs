@@ -11,7 +11,7 @@ internal sealed class TxRouter : IDisposable
     private readonly WasapiOut _outR1;
     private readonly WasapiOut? _outR2;
     private volatile TxFocus _focus;
-    private volatile PttState _ptt = PttState.Idle;
+    private volatile PttState _ptt = PttState.Off;
     private readonly bool _directPttMode;
     private bool _disposed = false;
     private readonly object _routingLock = new();
@@ -101,14 +101,14 @@ internal sealed class TxRouter : IDisposable
         _outR1.Stop();
         _outR2?.Stop();
 
-        if (_ptt == PttState.Idle)
+        if (_ptt == PttState.Off)
             return;
 
         switch (_focus)
         {
-            case TxFocus.A: _outR1.Play(); break;
+            case TxFocus.Radio1: _outR1.Play(); break;
             // If focus is B with no radio 2, nothing plays.
-            case TxFocus.B: _outR2?.Play(); break;
+            case TxFocus.Radio2: _outR2?.Play(); break;
         }
     }
 

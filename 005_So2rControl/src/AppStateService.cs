@@ -57,7 +57,7 @@ public sealed class AppStateService
 
         // Mute TX radio's RX audio when transmitting
         _rx.SetTxFocus(state.TxFocus);
-        _rx.SetTxPtt(state.Ptt ? PttState.TxOn : PttState.TxOff);
+        _rx.SetTxPtt(state.Ptt ? PttState.On : PttState.Off);
 
         // Drive physical PTT when state changes
         if (!suppressPhysicalPtt && _pttController != null && state.Ptt != prev.Ptt)

@@ -245,14 +245,14 @@ public sealed class OTRSPService : IDisposable
             switch (cmd)
             {
                 case "RX1":
-                    _state.RxMode = RxAudioMode.Radio1Only;
+                    _state.RxMode = RxAudioMode.Rx1Mono;
                     break;
                 case "RX2":
-                    _state.RxMode = RxAudioMode.Radio2Only;
+                    _state.RxMode = RxAudioMode.Rx2Mono;
                     break;
                 case "RX1S":
                 case "RX2S":
-                    _state.RxMode = RxAudioMode.SplitRxToEars;
+                    _state.RxMode = RxAudioMode.Stereo;
                     break;
                 case "TX1":
                     _state.TxFocus = TxFocus.Radio1;
