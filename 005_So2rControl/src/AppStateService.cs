@@ -2,7 +2,7 @@ using So2rAudio;
 
 namespace So2rControl;
 
-public sealed class AppStateService
+public sealed class AppStateService : IServiceTxControl
 {
     private readonly AudioEngineService _rx;
     private readonly TxAudioEngineService _tx;
@@ -41,6 +41,22 @@ public sealed class AppStateService
             Radio2Tx = current.Radio2Tx
         };
         OnRadioStateChanged(newState, suppressPhysicalPtt: false);
+    }
+
+    /// <summary>
+    /// TX focus and PTT from the pedal, which has keyed the radio already; the RX mode is kept.
+    /// </summary>
+    public void SetTxControl(TxFocus focus, bool ptt)
+    {
+        var newState = new RadioState
+        {
+            RxMode = CurrentState.RxMode,
+            TxFocus = focus,
+            Ptt = ptt,
+            Radio1Tx = focus == TxFocus.Radio1,
+            Radio2Tx = focus == TxFocus.Radio2
+        };
+        OnRadioStateChanged(newState, suppressPhysicalPtt: true);
     }
 
     public void OnRadioStateChanged(RadioState state, bool suppressPhysicalPtt = false)
