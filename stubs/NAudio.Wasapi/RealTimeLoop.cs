@@ -7,19 +7,24 @@ namespace NAudio.CoreAudioApi
 {
     /// <summary>
     /// Runs a step once per period on its own thread, catching up after a late wake-up, until
-    /// stopped.
+    /// stopped. All devices share one clock, as the endpoints of one sound card do: a step falls
+    /// on a multiple of its period plus its phase, so outputs (phase 5 ms) never race captures
+    /// (phase 0) for the same packet.
     /// </summary>
     internal sealed class RealTimeLoop
     {
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private readonly int _periodMs;
+        private readonly int _phaseMs;
         private readonly Action _step;
         private readonly string _name;
         private Thread? _thread;
         private volatile bool _running;
 
-        public RealTimeLoop(int periodMs, Action step, string name)
+        public RealTimeLoop(int periodMs, int phaseMs, Action step, string name)
         {
             _periodMs = Math.Max(1, periodMs);
+            _phaseMs = phaseMs;
             _step = step;
             _name = name;
         }
@@ -47,15 +52,13 @@ namespace NAudio.CoreAudioApi
 
         private void Run()
         {
-            var clock = Stopwatch.StartNew();
-            long done = 0;
+            long next = ((Clock.ElapsedMilliseconds - _phaseMs) / _periodMs + 1) * _periodMs + _phaseMs;
             while (_running)
             {
-                long due = clock.ElapsedMilliseconds / _periodMs + 1;
-                while (_running && done < due)
+                while (_running && Clock.ElapsedMilliseconds >= next)
                 {
                     _step();
-                    done++;
+                    next += _periodMs;
                 }
                 Thread.Sleep(1);
             }

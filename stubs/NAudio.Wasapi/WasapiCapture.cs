@@ -19,7 +19,7 @@ namespace NAudio.CoreAudioApi
             _device = captureDevice ?? throw new ArgumentNullException(nameof(captureDevice));
             using (var reader = new WaveFileReader(captureDevice.FilePath))
                 WaveFormat = reader.WaveFormat;
-            _loop = new RealTimeLoop(PacketMs, ReadPacket, "WasapiCapture " + captureDevice.ID);
+            _loop = new RealTimeLoop(PacketMs, 0, ReadPacket, "WasapiCapture " + captureDevice.ID);
         }
 
         public AudioClientShareMode ShareMode { get; set; }

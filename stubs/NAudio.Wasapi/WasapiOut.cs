@@ -21,7 +21,7 @@ namespace NAudio.Wave
         {
             _device = device ?? throw new ArgumentNullException(nameof(device));
             _latencyMs = Math.Max(1, latency);
-            _loop = new RealTimeLoop(_latencyMs, PlayBlock, "WasapiOut " + device.ID);
+            _loop = new RealTimeLoop(_latencyMs, 5, PlayBlock, "WasapiOut " + device.ID);
         }
 
         public float Volume { get; set; } = 1f;
