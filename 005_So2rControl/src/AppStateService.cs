@@ -5,13 +5,13 @@ namespace So2rControl;
 public sealed class AppStateService : IServiceTxControl
 {
     private readonly AudioEngineService _rx;
-    private readonly TxAudioEngineService _tx;
+    private readonly TxAudioEngineService? _tx;
     private IRadioPttController? _pttController;
     public event Action<RadioState>? StateChanged;
 
     public RadioState CurrentState { get; private set; } = new();
 
-    public AppStateService(AudioEngineService rx, TxAudioEngineService tx)
+    public AppStateService(AudioEngineService rx, TxAudioEngineService? tx)
     {
         _rx = rx;
         _tx = tx;

@@ -25,7 +25,7 @@ public sealed class PedalPttTests : IAsyncDisposable
             InputBDeviceId = AudioDevices.Tone("pedal-b", 48000, (1000f, 0.1f)),
             OutputDeviceId = AudioDevices.Output("pedal-out"),
         });
-        _appState = new AppStateService(_rx, null!);
+        _appState = new AppStateService(_rx, null);
     }
 
     private static PedalConfig Config(PttServerType type, int port1, int port2, bool inhibit = false) => new()
