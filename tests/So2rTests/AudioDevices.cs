@@ -38,10 +38,13 @@ internal static class AudioDevices
         return name + ".wav";
     }
 
-    /// <summary>The last <paramref name="ms"/> of an output file, one array per channel.</summary>
-    public static float[][] Played(string id, int ms)
+    /// <summary>The last <paramref name="ms"/> of an output device's file, one array per channel.</summary>
+    public static float[][] Played(string id, int ms) => LastOf(Path.Combine(Root, "render", id), ms);
+
+    /// <summary>The last <paramref name="ms"/> of a WAV file being written, one array per channel.</summary>
+    public static float[][] LastOf(string path, int ms)
     {
-        using var stream = new FileStream(Path.Combine(Root, "render", id), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         using var reader = new WaveFileReader(stream);
         var samples = reader.ToSampleProvider();
         int channels = reader.WaveFormat.Channels;
