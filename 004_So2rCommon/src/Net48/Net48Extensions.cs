@@ -37,6 +37,13 @@ internal static class Net48Extensions
             Enum.IsDefined(typeof(TEnum), value);
     }
 
+    extension(Math)
+    {
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+
+        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+    }
+
     extension(Stream stream)
     {
         public void Write(byte[] buffer) => stream.Write(buffer, 0, buffer.Length);
