@@ -21,8 +21,6 @@ public sealed class RingBuffer
         _data = new float[capacity];
     }
 
-    public int Capacity => _data.Length;
-    public int Count { get { lock (_lock) return _count; } }
     public long UnderrunSamples => Interlocked.Read(ref _underrunSamples);
     public long OverflowSamples => Interlocked.Read(ref _overflowSamples);
 

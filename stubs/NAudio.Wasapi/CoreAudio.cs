@@ -19,21 +19,13 @@ namespace NAudio.CoreAudioApi
 
     public sealed class MMDevice : IDisposable
     {
-        internal MMDevice(string path, DataFlow flow)
-        {
-            FilePath = path;
-            DataFlow = flow;
-        }
+        internal MMDevice(string path) => FilePath = path;
 
         internal string FilePath { get; }
-
-        public DataFlow DataFlow { get; }
 
         public string ID => Path.GetFileName(FilePath);
 
         public string FriendlyName => Path.GetFileNameWithoutExtension(FilePath);
-
-        public override string ToString() => FriendlyName;
 
         public void Dispose()
         {
@@ -45,10 +37,6 @@ namespace NAudio.CoreAudioApi
         private readonly List<MMDevice> _devices;
 
         internal MMDeviceCollection(List<MMDevice> devices) => _devices = devices;
-
-        public int Count => _devices.Count;
-
-        public MMDevice this[int index] => _devices[index];
 
         public IEnumerator<MMDevice> GetEnumerator() => _devices.GetEnumerator();
 
@@ -88,7 +76,7 @@ namespace NAudio.CoreAudioApi
                 return Enumerable.Empty<MMDevice>();
             return Directory.GetFiles(folder, "*.wav")
                 .OrderBy(f => f, StringComparer.Ordinal)
-                .Select(f => new MMDevice(f, flow));
+                .Select(f => new MMDevice(f));
         }
 
         public void Dispose()
