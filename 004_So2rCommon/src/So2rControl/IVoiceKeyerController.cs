@@ -8,7 +8,7 @@ public interface IVoiceKeyerController
     /// <summary>Raised after a message begins audible playback.</summary>
     public event Action<int>? PlaybackStarted;
 
-    /// <summary>Raised when playback stops normally.</summary>
+    /// <summary>Raised when playback stops, at its end or by an abort.</summary>
     public event Action? PlaybackFinished;
 
     /// <summary>Gets the currently playing message number, or <c>null</c> when idle.</summary>
@@ -18,8 +18,7 @@ public interface IVoiceKeyerController
     /// </summary>
     Task PlayMessageAsync(int messageNumber);
     /// <summary>
-    /// No PlaybackFinished event is declared for aborts; that event is documented for normal
-    /// completion only.
+    /// Stops at once and raises PlaybackFinished, so listeners return to the microphone.
     /// </summary>
     void AbortPlayback();
 }
