@@ -3,8 +3,8 @@ using So2rControl;
 namespace So2rAudio;
 
 /// <summary>
-/// Delays the right ear by a few milliseconds in Stereo, which helps the ear tell the radios
-/// apart; other modes pass through.
+/// Delays the right ear by a few milliseconds in Stereo (and None, which plays as Stereo), which
+/// helps the ear tell the radios apart; other modes pass through.
 /// </summary>
 internal sealed class InterauralDelayDsp : ISo2rDsp
 {
@@ -30,7 +30,7 @@ internal sealed class InterauralDelayDsp : ISo2rDsp
     public void Process(float[] buffer, int frames, RxAudioMode mode)
     {
         int delay = _delaySamples;
-        if (!Enabled || mode != RxAudioMode.Stereo || delay == 0)
+        if (!Enabled || mode is not (RxAudioMode.Stereo or RxAudioMode.None) || delay == 0)
             return;
 
         for (int f = 0; f < frames; f++)

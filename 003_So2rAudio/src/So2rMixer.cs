@@ -34,6 +34,7 @@ internal sealed class So2rMixer
             switch (mode)
             {
                 case RxAudioMode.Stereo:
+                case RxAudioMode.None: // as So2rOutputProvider: both radios heard
                     left = sa + sb * crossBtoL + sb * far;
                     right = sb + sa * crossAtoR + sa * far;
                     break;

@@ -134,10 +134,12 @@ internal sealed class StereoSplitWasapiInput : IDisposable
             _captureBuffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
 
             // Loop to fully drain — handles asynchronous clock drift
-            int got;
+            int samples, got;
             // ReadFully is false, so Read returns 0 when the buffer is empty and the loop ends;
             // one capture packet can yield several scratch blocks.
-            while ((got = _resampled.Read(_tmpStereo, 0, _tmpStereo.Length)) > 0)
+            // No more than the buffered capture yields: the resampler pads a short read with zeros.
+            while ((samples = Math.Min(_tmpStereo.Length, 2 * YieldedFrames())) > 0
+                && (got = _resampled.Read(_tmpStereo, 0, samples)) > 0)
             {
                 // Deinterleave stereo at engine rate
                 int frames = got / 2;
@@ -170,6 +172,10 @@ internal sealed class StereoSplitWasapiInput : IDisposable
             _ = Volatile.Read(ref _stopStarted);
         }
     }
+
+    /// <summary>Engine-rate frames that the buffered capture yields.</summary>
+    private int YieldedFrames() => (int)((long)_captureBuffer.BufferedBytes / _captureBuffer.WaveFormat.BlockAlign
+        * _resampled.WaveFormat.SampleRate / _captureBuffer.WaveFormat.SampleRate);
 
     public void Stop()
     {

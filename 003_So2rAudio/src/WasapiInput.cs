@@ -81,8 +81,9 @@ internal sealed class WasapiInput : IDisposable
         try
         {
             _captureBuffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
-            int got;
-            while ((got = _mono.Read(_tmp, 0, _tmp.Length)) > 0)
+            // No more than the buffered capture yields: the resampler pads a short read with zeros.
+            int frames, got;
+            while ((frames = Math.Min(_tmp.Length, YieldedFrames())) > 0 && (got = _mono.Read(_tmp, 0, frames)) > 0)
                 Ring.Write(_tmp, got);
         }
         catch (Exception)
@@ -94,6 +95,10 @@ internal sealed class WasapiInput : IDisposable
             ExitCallback();
         }
     }
+
+    /// <summary>Engine-rate frames that the buffered capture yields.</summary>
+    private int YieldedFrames() => (int)((long)_captureBuffer.BufferedBytes / _captureBuffer.WaveFormat.BlockAlign
+        * _mono.WaveFormat.SampleRate / _captureBuffer.WaveFormat.SampleRate);
 
     public void Stop()
     {

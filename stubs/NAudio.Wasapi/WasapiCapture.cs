@@ -1,5 +1,5 @@
 // Stand-in for NAudio's WASAPI capture: plays a capture/*.wav device file in real time, 10 ms
-// packets in the file's own format, looping at the end.
+// packets in the file's own format (an extensible header's as plain PCM or float), looping.
 using System;
 using NAudio.Wave;
 
@@ -18,7 +18,7 @@ namespace NAudio.CoreAudioApi
         {
             _device = captureDevice ?? throw new ArgumentNullException(nameof(captureDevice));
             using (var reader = new WaveFileReader(captureDevice.FilePath))
-                WaveFormat = reader.WaveFormat;
+                WaveFormat = PlainFormat(reader.WaveFormat);
             _loop = new RealTimeLoop(PacketMs, 0, ReadPacket, "WasapiCapture " + captureDevice.ID);
         }
 
@@ -29,6 +29,20 @@ namespace NAudio.CoreAudioApi
         public event EventHandler<WaveInEventArgs>? DataAvailable;
 
         public event EventHandler<StoppedEventArgs>? RecordingStopped;
+
+        /// <summary>
+        /// The plain PCM or IEEE float form of a file's format, as NAudio's capture hands it on; an
+        /// extensible header's data is laid out the same way, and its SubFormat GUID begins with
+        /// the plain format tag, after 2 bytes of valid bits and 4 of channel mask.
+        /// </summary>
+        private static WaveFormat PlainFormat(WaveFormat format)
+        {
+            if (format.Encoding != WaveFormatEncoding.Extensible || !(format is WaveFormatExtraData extra))
+                return format;
+            return BitConverter.ToUInt16(extra.ExtraData, 6) == (ushort)WaveFormatEncoding.IeeeFloat
+                ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+                : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels);
+        }
 
         public void StartRecording()
         {

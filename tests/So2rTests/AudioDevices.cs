@@ -20,10 +20,15 @@ internal static class AudioDevices
     }
 
     /// <summary>A capture device playing a tone per channel (frequency 0 is silence); returns its ID.</summary>
-    public static string Tone(string name, int rate, params (float Hz, float Amp)[] channels)
+    public static string Tone(string name, int rate, params (float Hz, float Amp)[] channels) =>
+        Tone(name, new WaveFormat(rate, 16, channels.Length), channels);
+
+    /// <summary>A tone capture device whose file has the given format.</summary>
+    public static string Tone(string name, WaveFormat format, params (float Hz, float Amp)[] channels)
     {
         string path = Path.Combine(Root, "capture", name + ".wav");
-        using var writer = new WaveFileWriter(path, new WaveFormat(rate, 16, channels.Length));
+        int rate = format.SampleRate;
+        using var writer = new WaveFileWriter(path, format);
         for (int n = 0; n < rate; n++)
             foreach (var (hz, amp) in channels)
                 writer.WriteSample(amp * MathF.Sin(2 * MathF.PI * hz * n / rate));

@@ -24,7 +24,7 @@ public sealed class MixRulesTests
         Assert.Equal([0.5f, 0f], Mix(RxAudioMode.Rx1Mono, singleEar: true));
         Assert.Equal([2f, 2f], Mix(RxAudioMode.Rx2Mono));
         Assert.Equal([0f, 2f], Mix(RxAudioMode.Rx2Mono, singleEar: true));
-        Assert.Equal([0f, 0f], Mix(RxAudioMode.None));
+        Assert.Equal(Mix(RxAudioMode.Stereo, binaural: true), Mix(RxAudioMode.None, binaural: true));
     }
 
     [Fact]
@@ -53,6 +53,10 @@ public sealed class MixRulesTests
         float[] buffer = [1f, 1f, 2f, 2f, 3f, 3f];
         dsp.Process(buffer, 3, RxAudioMode.Stereo);
         Assert.Equal([1f, 0f, 2f, 0f, 3f, 1f], buffer);
+
+        float[] none = [4f, 4f];
+        dsp.Process(none, 1, RxAudioMode.None);
+        Assert.Equal([4f, 2f], none);
 
         float[] mono = [1f, 1f];
         dsp.Process(mono, 1, RxAudioMode.Rx1Mono);

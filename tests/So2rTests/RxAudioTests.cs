@@ -1,3 +1,4 @@
+using NAudio.Wave;
 using So2rAudio;
 using So2rCommon;
 using So2rControl;
@@ -51,6 +52,31 @@ public sealed class RxAudioTests
         var rx2 = Heard(cfg);
         Assert.True(rx2.BL > 0.4 && rx2.BR > 0.4);
         Assert.True(rx2.AL < 0.05 && rx2.AR < 0.05);
+    }
+
+    /// <summary>
+    /// A 44.1 kHz radio file (ffmpeg's default) is resampled whole, and a WAVE_FORMAT_EXTENSIBLE
+    /// file (sox's default) plays as plain PCM.
+    /// </summary>
+    [Fact]
+    public void RadioFilesAtAnotherRateOrWithAnExtensibleHeaderPlayWhole()
+    {
+        var cfg = new AudioConfig
+        {
+            InputADeviceId = AudioDevices.Tone("44k1-a", 44100, (HzA, 0.5f)),
+            InputBDeviceId = AudioDevices.Tone("extensible-b", new WaveFormatExtensible(Rate, 24, 1), (HzB, 0.5f)),
+            OutputDeviceId = AudioDevices.Output("formats-out"),
+        };
+        using var engine = new AudioEngineService(cfg);
+
+        var heard = Heard(cfg);
+        Assert.InRange(heard.AL, 0.45, 0.55);
+        Assert.InRange(heard.BR, 0.45, 0.55);
+        foreach (float[] ear in AudioDevices.Played(cfg.OutputDeviceId, 200))
+        {
+            double jump = Enumerable.Range(1, ear.Length - 2).Max(i => Math.Abs(ear[i + 1] - 2 * ear[i] + ear[i - 1]));
+            Assert.True(jump < 0.05, $"discontinuity of {jump}");
+        }
     }
 
     [Fact]

@@ -39,8 +39,10 @@ public sealed class WasapiAudioCapture : IDisposable
     private void OnData(object? sender, WaveInEventArgs e)
     {
         _buffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
-        int read;
-        while ((read = _mono.Read(_block, 0, _block.Length)) > 0)
+        // No more than the buffered capture yields: the resampler pads a short read with zeros.
+        int frames, read;
+        while ((frames = Math.Min(_block.Length, (int)((long)_buffer.BufferedBytes / _buffer.WaveFormat.BlockAlign
+            * _mono.WaveFormat.SampleRate / _buffer.WaveFormat.SampleRate))) > 0 && (read = _mono.Read(_block, 0, frames)) > 0)
             SamplesAvailable?.Invoke(_block[..read]);
     }
 
