@@ -20,6 +20,9 @@ namespace So2rGui
 
 		public SettingsForm( So2rCommon.AppConfig cfg )
 		{
+			// The designer laid the form out at 9 pt (AutoScaleDimensions 7x15); at the 8.25 pt
+			// default it scales down and the buttons grow too short for Mono to draw their text.
+			Font = new Font( Font.FontFamily, 9F );
 			InitializeComponent();
 			_cfg = cfg;
 		}

@@ -136,15 +136,19 @@ public sealed class SettingsWindowTests
     {
         Saved();
         byte[] before = File.ReadAllBytes(ConfigPath);
+        int buttonHeight = 0;
 
         RunProgram(find =>
         {
+            // Scaled below its designed 23 px, a button is too short for Mono to draw its text.
+            buttonHeight = find("button2").Height;
             ((NumericUpDown)find("numTcpPort")).Value = 4000;
             ((CheckBox)find("chkTcpEnabled")).Checked = false;
             ((Button)find("button2")).PerformClick();
         });
 
         Assert.Equal(before, File.ReadAllBytes(ConfigPath));
+        Assert.True(buttonHeight >= 23, $"CANCEL is {buttonHeight} px high");
     }
 
     [Fact]
