@@ -138,7 +138,8 @@ internal sealed class StereoSplitWasapiInput : IDisposable
             // ReadFully is false, so Read returns 0 when the buffer is empty and the loop ends;
             // one capture packet can yield several scratch blocks.
             // No more than the buffered capture yields: the resampler pads a short read with zeros.
-            while ((samples = Math.Min(_tmpStereo.Length, 2 * YieldedFrames())) > 0
+            while ((samples = Math.Min(_tmpStereo.Length,
+                    2 * WasapiInput.YieldedFrames(_captureBuffer, _resampled.WaveFormat.SampleRate))) > 0
                 && (got = _resampled.Read(_tmpStereo, 0, samples)) > 0)
             {
                 // Deinterleave stereo at engine rate
@@ -172,10 +173,6 @@ internal sealed class StereoSplitWasapiInput : IDisposable
             _ = Volatile.Read(ref _stopStarted);
         }
     }
-
-    /// <summary>Engine-rate frames that the buffered capture yields.</summary>
-    private int YieldedFrames() => (int)((long)_captureBuffer.BufferedBytes / _captureBuffer.WaveFormat.BlockAlign
-        * _resampled.WaveFormat.SampleRate / _captureBuffer.WaveFormat.SampleRate);
 
     public void Stop()
     {

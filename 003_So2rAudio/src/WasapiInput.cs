@@ -83,7 +83,8 @@ internal sealed class WasapiInput : IDisposable
             _captureBuffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
             // No more than the buffered capture yields: the resampler pads a short read with zeros.
             int frames, got;
-            while ((frames = Math.Min(_tmp.Length, YieldedFrames())) > 0 && (got = _mono.Read(_tmp, 0, frames)) > 0)
+            while ((frames = Math.Min(_tmp.Length, YieldedFrames(_captureBuffer, _mono.WaveFormat.SampleRate))) > 0
+                && (got = _mono.Read(_tmp, 0, frames)) > 0)
                 Ring.Write(_tmp, got);
         }
         catch (Exception)
@@ -96,9 +97,10 @@ internal sealed class WasapiInput : IDisposable
         }
     }
 
-    /// <summary>Engine-rate frames that the buffered capture yields.</summary>
-    private int YieldedFrames() => (int)((long)_captureBuffer.BufferedBytes / _captureBuffer.WaveFormat.BlockAlign
-        * _mono.WaveFormat.SampleRate / _captureBuffer.WaveFormat.SampleRate);
+    /// <summary>Frames at <paramref name="outputRate"/> that a capture buffer's contents yield.</summary>
+    internal static int YieldedFrames(BufferedWaveProvider captureBuffer, int outputRate) =>
+        (int)((long)captureBuffer.BufferedBytes / captureBuffer.WaveFormat.BlockAlign
+            * outputRate / captureBuffer.WaveFormat.SampleRate);
 
     public void Stop()
     {
