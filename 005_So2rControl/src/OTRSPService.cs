@@ -41,7 +41,7 @@ public sealed class OTRSPService : IDisposable
     public void StartTcp(int port)
     {
         _cts = new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Any, port);
+        _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         _ = Task.Run(() => AcceptLoop(_cts.Token));
     }
@@ -82,6 +82,7 @@ public sealed class OTRSPService : IDisposable
         finally
         {
             try { if (port.IsOpen) port.Close(); } catch { }
+            lock (_lock) { if (_serial == port) _serial = null; }
         }
     }
 
@@ -147,10 +148,7 @@ public sealed class OTRSPService : IDisposable
                         {
                             sb.Clear();
                         }
-                        else
-                        {
-                            FeedBytes(buf, n, sb, stream);
-                        }
+                        FeedBytes(buf, n, sb, stream);
                     }
                 }
                 catch (OperationCanceledException) { /* normal shutdown */ }

@@ -1,5 +1,8 @@
 using System.IO.Ports;
 using System.Diagnostics;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using NLayer;
 using So2rCommon;
 using Xunit;
@@ -53,6 +56,15 @@ public sealed class BoxTests
         Assert.Equal("RX1S,RX2S,RX1,RX2,TX1,TX2,X1,X0,KP,KA,?KP", logger.Ask("?CMDS"));
         Assert.Equal("KP0", logger.Ask("?KP"));
         Assert.Equal("ERROR", logger.Ask("?FREQ"));
+
+        logger.Send(new string('A', 4200));  // a runaway line is dropped, the command after it is not
+        Thread.Sleep(100);
+        Assert.Equal("RX:Stereo,TX:Radio2,PTT:OFF", logger.Ask("?STATE"));
+
+        // Only this machine's logger connects: another host's address is refused.
+        var lan = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses)
+            .Select(a => a.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        Assert.Throws<SocketException>(() => new TcpClient((lan ?? IPAddress.Parse("127.0.0.2")).ToString(), cfg.TcpOtrsp.Port));
         Assert.Equal(0, box.Stop());
     }
 
