@@ -49,6 +49,8 @@ namespace PedalControl
 
         // Resolves when ACKT received from ESP32
         private volatile TaskCompletionSource<string>? _pendingAck;
+        // One write at a time on the stream: a command and a keepalive may be due together
+        private readonly SemaphoreSlim _writeLock = new(1, 1);
 
         // Minimum session lifetime before applying backoff.
         // Sessions shorter than this are considered "tail-drops" (server closed the connection right away).
@@ -242,8 +244,13 @@ namespace PedalControl
                 _pendingAck = ackTask;
                 try
                 {
-                    await _activeStream.WriteAsync(bytes, ct);
-                    await _activeStream.FlushAsync(ct);
+                    await _writeLock.WaitAsync(ct);
+                    try
+                    {
+                        await _activeStream.WriteAsync(bytes, ct);
+                        await _activeStream.FlushAsync(ct);
+                    }
+                    finally { _writeLock.Release(); }
 
                     // Only PTT-on waits for a reply. PTT-off is sent without waiting, so releasing
                     // never blocks on the server.
@@ -287,6 +294,7 @@ namespace PedalControl
                 // Only send keepalive when not waiting for ACK
                 if (_pendingAck is null)
                 {
+                    await _writeLock.WaitAsync(ct);
                     try
                     {
                         await _activeStream.WriteAsync(new byte[] { 0x00 }, ct);
@@ -296,6 +304,7 @@ namespace PedalControl
                     {
                         throw;
                     }
+                    finally { _writeLock.Release(); }
                 }
             }
         }
@@ -354,9 +363,10 @@ namespace PedalControl
                 case "ACKT0":
                 {
                     // Take the waiter and clear the slot in one step, so each reply completes at
-                    // most one command.
-                    var ack = _pendingAck;
-                    _pendingAck = null;
+                    // most one command. Only a PTT-on waits, so an ACKT0 (a PTT-off's late
+                    // answer) leaves its waiter alone.
+                    var ack = line == "ACKT1" ? _pendingAck : null;
+                    if (ack is not null) _pendingAck = null;
                     ack?.TrySetResult(line);
                     // A solicited ACKT1 is reported by the writer; everything else is reported here
                     if (ack is null || line == "ACKT0")
@@ -397,7 +407,7 @@ namespace PedalControl
                     FireBusyReceived();
                     break;
                 default:
-                    // ACKT0 in reply to a PTT-on lands here and tears the session down.
+                    // Any other reply to a PTT-on tears the session down.
                     throw new InvalidOperationException($"Unexpected PTT reply: {reply}");
             }
         }

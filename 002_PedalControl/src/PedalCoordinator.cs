@@ -198,6 +198,9 @@ namespace PedalControl
                             _activePedal = pedalIdx;
                             radioChanged = true;
                             newRadio = targetRadio;
+                            // ESP32 mode: pending before the PTT is sent, so a quick ACKT1 finds it
+                            if (_config.PttServerType == PttServerType.Esp32Server)
+                                _pendingTxRadioIdx = targetRadio;
                         }
                     }
                     else
@@ -206,6 +209,7 @@ namespace PedalControl
                         if (_activePedal == pedalIdx)
                         {
                             _activePedal = 0;
+                            _pendingTxRadioIdx = null;
                             shouldStopPendingTx = true;
                         }
                     }
@@ -233,8 +237,7 @@ namespace PedalControl
 
                 if (_config.PttServerType == PttServerType.Esp32Server)
                 {
-                    // ESP32 mode: TX begins only after PttConfirmed event
-                    lock (_stateLock) _pendingTxRadioIdx = newRadio.Value;
+                    // ESP32 mode: TX begins only after PttConfirmed event (the radio is pending)
                     // RadioPttChanged will fire in OnEsp32PttConfirmed
                 }
                 else
@@ -365,6 +368,8 @@ namespace PedalControl
                 if (pttOn && _txInhibited) return;
                 if (pttOn && _config.PttServerType == PttServerType.Esp32Server)
                     _pendingTxRadioIdx = radioIdx;
+                else if (!pttOn && _pendingTxRadioIdx == radioIdx)
+                    _pendingTxRadioIdx = null;
             }
             SendPtt(radioIdx, pttOn);
         }

@@ -144,6 +144,64 @@ public sealed class PedalPttTests : IAsyncDisposable
         await free.DisposeAsync();
     }
 
+    [Fact]
+    public async Task Esp32RepliesLateForAPedalNeitherKeyAfterTheReleaseNorDropTheLink()
+    {
+        using var server = new HeldEsp32();
+        var config = Config(PttServerType.Esp32Server, server.Port, server.Port);
+        config.Radio2.Enabled = false;
+        Join(config);
+        var pedal = PedalRulesTests.ReaderOf(_coordinator!);
+        await Until(() => _coordinator!.IsRadio1PttConnected);
+
+        long t = PedalRulesTests.Hold(pedal, true, false, 0);
+        Assert.Equal("T 1", await server.ReadLine());
+        t = PedalRulesTests.Hold(pedal, false, false, t);
+        server.Reply("ACKT1");  // confirms the press after its release
+        Assert.Equal("T 0", await server.ReadLine());
+        Assert.Equal([(0, false), (1, false)], Changes());
+
+        t = PedalRulesTests.Hold(pedal, true, false, t);
+        Assert.Equal("T 1", await server.ReadLine());
+        server.Reply("ACKT0");  // the release's answer, after the next press was sent
+        server.Reply("ACKT1");
+        await Until(() => Changes().Count == 4);
+        Assert.Equal([(0, true), (1, false)], Changes()[2..]);
+        PedalRulesTests.Hold(pedal, false, false, t);
+        Assert.Equal("T 0", await server.ReadLine());  // on the same link
+    }
+
+    /// <summary>An ESP32 PTT server for one radio that answers only when the test says.</summary>
+    private sealed class HeldEsp32 : IDisposable
+    {
+        private readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
+        private readonly Task<System.Net.Sockets.TcpClient> _client;
+
+        public HeldEsp32()
+        {
+            _listener.Start();
+            _client = _listener.AcceptTcpClientAsync();
+        }
+
+        public int Port => ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public async Task<string?> ReadLine()
+        {
+            var stream = (await _client).GetStream();
+            var line = new System.Text.StringBuilder();
+            var one = new byte[1];
+            using var timeout = new CancellationTokenSource(5000);
+            while (await stream.ReadAsync(one, timeout.Token) == 1)
+                if (one[0] == '\n') return line.ToString();
+                else if (one[0] != 0) line.Append((char)one[0]);
+            return null;
+        }
+
+        public void Reply(string line) => _client.Result.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(line + "\n"));
+
+        public void Dispose() => _listener.Stop();
+    }
+
     private List<string> Alerts() { lock (_alerts) return [.. _alerts]; }
 
     private List<(int, bool)> Changes() { lock (_pttChanges) return [.. _pttChanges]; }

@@ -27,11 +27,11 @@ public sealed class PedalRulesTests
         Radio2 = new PedalRadioConfig { Enabled = radio2, AssignedPedal = 2 },
     };
 
-    private static PedalReader ReaderOf(PedalCoordinator coordinator) =>
+    internal static PedalReader ReaderOf(PedalCoordinator coordinator) =>
         (PedalReader)typeof(PedalCoordinator).GetField("_reader", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(coordinator)!;
 
     /// <summary>Holds the pedals in this state past the debounce time.</summary>
-    private static long Hold(PedalReader reader, bool pedal1, bool pedal2, long nowMs)
+    internal static long Hold(PedalReader reader, bool pedal1, bool pedal2, long nowMs)
     {
         reader.Sample(pedal1, pedal2, nowMs);
         reader.Sample(pedal1, pedal2, nowMs + 40);
