@@ -507,50 +507,42 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
 
     public void SetRxMode(RxAudioMode mode)
     {
-        if (_provider is not null)
-            _provider.RxMode = mode;
+        _provider?.RxMode = mode;
     }
 
     public void SetInputAGain(float gain)
     {
-        if (_provider is not null)
-            _provider.InputAGain = gain;
+        _provider?.InputAGain = gain;
     }
 
     public void SetInputBGain(float gain)
     {
-        if (_provider is not null)
-            _provider.InputBGain = gain;
+        _provider?.InputBGain = gain;
     }
 
     public void SetOutputGain(float gain)
     {
-        if (_provider is not null)
-            _provider.OutputGain = gain;
+        _provider?.OutputGain = gain;
     }
 
     public void SetMuteA(bool mute)
     {
-        if (_provider is not null)
-            _provider.MuteA = mute;
+        _provider?.MuteA = mute;
     }
 
     public void SetMuteB(bool mute)
     {
-        if (_provider is not null)
-            _provider.MuteB = mute;
+        _provider?.MuteB = mute;
     }
 
     public void SetCrossAtoR(float value)
     {
-        if (_provider is not null)
-            _provider.CrossAtoR = value;
+        _provider?.CrossAtoR = value;
     }
 
     public void SetCrossBtoL(float value)
     {
-        if (_provider is not null)
-            _provider.CrossBtoL = value;
+        _provider?.CrossBtoL = value;
     }
 
     public void EnableInterauralDelay(bool enable)

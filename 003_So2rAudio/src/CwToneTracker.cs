@@ -1,7 +1,7 @@
 namespace So2rAudio;
 
 /// <summary>
-/// Running Goertzel filter at the target frequency with an exponentially smoothed power estimate.
+/// Running, lightly damped Goertzel filter at the target frequency with an exponentially smoothed power estimate.
 /// </summary>
 internal sealed class CwToneTracker
 {
@@ -11,6 +11,7 @@ internal sealed class CwToneTracker
     private float _z1;
     private float _z2;
     private float _level;
+    private const float Damping = 0.99f;
 
     public float Level => _level;
 
@@ -42,12 +43,13 @@ internal sealed class CwToneTracker
 
     public void Process(float sample)
     {
-        // The filter never resets between blocks, so Level reflects a continuous stream.
-        float temp = sample + _coeff * _z1 - _z2;
+        // The filter never resets between blocks, so Level reflects a continuous stream; the
+        // damping lets on-frequency energy die away within about 100 samples once a tone stops.
+        float temp = sample + Damping * _coeff * _z1 - Damping * Damping * _z2;
         _z2 = _z1;
         _z1 = temp;
 
-        float power = _z1 * _z1 + _z2 * _z2 - _coeff * _z1 * _z2;
+        float power = _z1 * _z1 + Damping * Damping * _z2 * _z2 - Damping * _coeff * _z1 * _z2;
         // One-pole smoothing with time constant of roughly 50 samples.
         _level = 0.98f * _level + 0.02f * power;
     }

@@ -73,7 +73,7 @@ internal sealed class MonoClassicNoiseReduction
             float absLevel = MathF.Abs(preEmphasized);
 
             // Dual envelope: separate noise floor and signal level tracking
-            float noiseCoeff = absLevel < _noiseEnv ? NoiseAttack : NoiseRelease;
+            float noiseCoeff = absLevel > _noiseEnv ? NoiseAttack : NoiseRelease;
             _noiseEnv += noiseCoeff * (absLevel - _noiseEnv);
 
             float sigCoeff = absLevel > _signalEnv ? SignalAttack : SignalRelease;

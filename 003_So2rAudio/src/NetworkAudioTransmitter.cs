@@ -78,8 +78,9 @@ public sealed class NetworkAudioTransmitter : IDisposable, IAsyncDisposable
         // The pipeline gets CancellationToken.None, so it stops only through Stop or Dispose, not
         // a caller's token.
         _txPipeline = new TxAudioPipeline(_capture, encoder, _transport, frameSize, id: AudioStreamId.Microphone, ct: CancellationToken.None);
-        // Pipeline errors are discarded here; they do not change Lifecycle.
-        _txPipeline.ErrorOccurred += ex => { };
+        // A pipeline error while running faults the transmitter; StartAsync starts it again.
+        _txPipeline.ErrorOccurred += ex => Interlocked.CompareExchange(
+            ref _lifecycleState, (int)LifecycleState.Faulted, (int)LifecycleState.Running);
     }
 
     public async Task StartAsync(CancellationToken ct = default)

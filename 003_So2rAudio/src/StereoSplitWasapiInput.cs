@@ -89,9 +89,9 @@ internal sealed class StereoSplitWasapiInput : IDisposable
         // on its own.
         _captureHighWaterBytes = (nativeRate * bufferMs / 1000) * bytesPerNativeFrame * 2;
 
-        // Each ring holds exactly one buffer period per channel, so a reader that falls more than
-        // one period behind loses samples to overflow.
-        int ringSize = blockFrames;
+        // Each ring holds two buffer periods per channel, so a packet that yields more than one
+        // period, or a reader a little late, loses no samples to overflow.
+        int ringSize = blockFrames * 2;
         _leftRing = new RingBuffer(ringSize);
         _rightRing = new RingBuffer(ringSize);
         LeftChannel = new StereoSplitChannelSource(_leftRing);

@@ -54,7 +54,7 @@ internal sealed class WasapiInput : IDisposable
 
         int blockFrames = engineRate * bufferMs / 1000;
         _tmp = new float[blockFrames];
-        Ring = new RingBuffer(blockFrames);
+        Ring = new RingBuffer(blockFrames * 2);
 
         try
         {

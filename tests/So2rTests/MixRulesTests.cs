@@ -74,6 +74,34 @@ public sealed class MixRulesTests
         Assert.NotEqual(Noise(), LeftEar(RxAudioMode.Stereo));
     }
 
+    [Fact]
+    public void NoiseReductionLetsSpeechAfterAQuietSpellThrough()
+    {
+        var random = new Random(1);
+        var input = Enumerable.Range(0, 96000).Select(i => (float)(random.NextDouble() * 0.02 - 0.01)
+            + (i < 48000 ? 0f : 0.3f * MathF.Sin(2 * MathF.PI * 300 * i / 48000))).ToArray();
+        var output = (float[])input.Clone();
+        new MonoClassicNoiseReduction(48000).Process(output, output.Length);
+
+        Assert.InRange(Rms(output[60000..]) / Rms(input[60000..]), 0.85, 1.1);
+    }
+
+    [Fact]
+    public void CwToneLevelFollowsTheKeying()
+    {
+        var tracker = new CwToneTracker(48000, 700f);
+        for (int i = 0; i < 4800; i++)
+            tracker.Process(0.5f * MathF.Sin(2 * MathF.PI * 700 * i / 48000));
+        float keyed = tracker.Level;
+        for (int i = 0; i < 2400; i++)
+            tracker.Process(0f);
+
+        Assert.True(keyed > 0.25f, $"keyed level {keyed}");
+        Assert.True(tracker.Level < keyed * 0.001f, $"level {tracker.Level} after the key-up");
+    }
+
+    private static double Rms(float[] samples) => Math.Sqrt(samples.Average(s => (double)s * s));
+
     private static float[] Noise()
     {
         var random = new Random(7);

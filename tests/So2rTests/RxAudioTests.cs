@@ -101,8 +101,10 @@ public sealed class RxAudioTests
             InputAType = AudioSourceType.StereoSplit,
             StereoSplitDeviceId = AudioDevices.Tone("split", Rate, (HzA, 0.5f), (HzB, 0.5f)),
             OutputDeviceId = AudioDevices.Output("split-out"),
+            WasapiLatencyMs = 150,  // the headphones take more than one capture period at a time
         };
         using var engine = new AudioEngineService(cfg);
+        Thread.Sleep(600);  // the long output blocks settle over the first few
 
         var heard = Heard(cfg);
 
