@@ -358,6 +358,7 @@ public sealed class InstrumentKnob : Control
     // ===== MOUSE HANDLING =====
     private bool _dragging = false;
     private int _lastY = 0;
+    private float _dragRest = 0f;  // the part of a unit that earlier moves have built up
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
@@ -366,6 +367,7 @@ public sealed class InstrumentKnob : Control
         // pointer leaves the control.
         _dragging = true;
         _lastY = e.Y;
+        _dragRest = 0f;
         Capture = true;
     }
 
@@ -390,9 +392,12 @@ public sealed class InstrumentKnob : Control
         if (range <= 0) return;
 
         // A 150 px drag spans the whole range. Example: range 300 gives 2 units per pixel, so a 3
-        // px upward move adds 6; the cast truncates toward zero and drops fractional change.
+        // px upward move adds 6; the cast truncates toward zero and the fraction carries to the
+        // next move, so slow drags on a small range still turn the knob.
         float sensitivity = range / 150f;
-        int change = (int)(dy * sensitivity);
+        float exact = dy * sensitivity + _dragRest;
+        int change = (int)exact;
+        _dragRest = exact - change;
 
         // Value clamps, so dragging past either end holds the knob there.
         if (change != 0)

@@ -93,7 +93,7 @@ namespace So2rGui
 
 		private void PopulateAudioDevices( )
 		{
-			var enumerator = new MMDeviceEnumerator( );
+			using var enumerator = new MMDeviceEnumerator( );
 
 			// INPUT devices (RX Radio Audio + MIC)
 			var inputDevices = enumerator.EnumerateAudioEndPoints( DataFlow.Capture, DeviceState.Active ).ToList( );
