@@ -369,7 +369,7 @@ namespace PedalControl
                     if (ack is not null) _pendingAck = null;
                     ack?.TrySetResult(line);
                     // A solicited ACKT1 is reported by the writer; everything else is reported here
-                    if (ack is null || line == "ACKT0")
+                    if (ack is null)
                         FirePttConfirmed(line == "ACKT1");
                     break;
                 }

@@ -235,12 +235,9 @@ namespace PedalControl
                 // Send PTT -- ESP32 mode waits for server confirmation before TX begins
                 SendPtt(newRadio.Value, true);
 
-                if (_config.PttServerType == PttServerType.Esp32Server)
-                {
-                    // ESP32 mode: TX begins only after PttConfirmed event (the radio is pending)
-                    // RadioPttChanged will fire in OnEsp32PttConfirmed
-                }
-                else
+                // ESP32 mode: TX begins only after PttConfirmed event (the radio is pending)
+                // RadioPttChanged will fire in OnEsp32PttConfirmed
+                if (_config.PttServerType != PttServerType.Esp32Server)
                 {
                     // rigctld: immediate confirm - ApplyTxControl already done
                     FireRadioPttChanged(0, newRadio.Value == 0);

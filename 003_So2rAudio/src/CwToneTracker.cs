@@ -1,7 +1,8 @@
 namespace So2rAudio;
 
 /// <summary>
-/// Running, lightly damped Goertzel filter at the target frequency with an exponentially smoothed power estimate.
+/// Running, lightly damped Goertzel filter at the target frequency with an exponentially smoothed
+/// power estimate.
 /// </summary>
 internal sealed class CwToneTracker
 {

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Esp32PttServer;
 using PedalControl;
 using So2rAudio;
@@ -174,8 +177,8 @@ public sealed class PedalPttTests : IAsyncDisposable
     /// <summary>An ESP32 PTT server for one radio that answers only when the test says.</summary>
     private sealed class HeldEsp32 : IDisposable
     {
-        private readonly System.Net.Sockets.TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
-        private readonly Task<System.Net.Sockets.TcpClient> _client;
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly Task<TcpClient> _client;
 
         public HeldEsp32()
         {
@@ -183,12 +186,12 @@ public sealed class PedalPttTests : IAsyncDisposable
             _client = _listener.AcceptTcpClientAsync();
         }
 
-        public int Port => ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
         public async Task<string?> ReadLine()
         {
             var stream = (await _client).GetStream();
-            var line = new System.Text.StringBuilder();
+            var line = new StringBuilder();
             var one = new byte[1];
             using var timeout = new CancellationTokenSource(5000);
             while (await stream.ReadAsync(one, timeout.Token) == 1)
@@ -197,7 +200,7 @@ public sealed class PedalPttTests : IAsyncDisposable
             return null;
         }
 
-        public void Reply(string line) => _client.Result.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(line + "\n"));
+        public void Reply(string line) => _client.Result.GetStream().Write(Encoding.ASCII.GetBytes(line + "\n"));
 
         public void Dispose() => _listener.Stop();
     }
