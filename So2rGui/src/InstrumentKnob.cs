@@ -551,35 +551,35 @@ public sealed class InstrumentKnob : Control
 
         // Calculate offsets for the outer and inner arcs
         int gap = _vuStereoGap / 2;
-        // With the defaults (offset 2, gap 2, thickness 3), gap is 1, leftOffset is -1 and
-        // rightOffset is -6, so the two arc paths are 5 px apart per side: one thickness plus the
+        // With the defaults (offset 2, gap 2, thickness 3), gap is 1, outerInflate is -1 and
+        // innerInflate is -6, so the two arc paths are 5 px apart per side: one thickness plus the
         // full gap.
         int outerOffset = -_vuArcOffset;
         int innerOffset = outerOffset;
 
         // Outer arc
-        Rectangle leftRect = rect;
-        int leftOffset = outerOffset + gap;
-        leftRect.Inflate(leftOffset, leftOffset);
+        Rectangle outerRect = rect;
+        int outerInflate = outerOffset + gap;
+        outerRect.Inflate(outerInflate, outerInflate);
 
         // Inner arc
-        Rectangle rightRect = rect;
-        // rightRect is the smaller rectangle, stepped in one arc thickness plus half the gap
+        Rectangle innerRect = rect;
+        // innerRect is the smaller rectangle, stepped in one arc thickness plus half the gap
         // beyond the base offset.
-        int rightOffset = innerOffset - _vuArcThickness - gap;
-        rightRect.Inflate(rightOffset, rightOffset);
+        int innerInflate = innerOffset - _vuArcThickness - gap;
+        innerRect.Inflate(innerInflate, innerInflate);
 
         // Draw Right channel level on the outer arc
         if (rightLevel > 0.005f)
         {
-            // The right channel is drawn on leftRect, the larger outer path, with the same 0.005
+            // The right channel is drawn on outerRect, the larger outer path, with the same 0.005
             // and 0.5-degree floors as the mono meter.
             float sweepAngle = maxSweep * rightLevel;
             if (sweepAngle >= 0.5f)
             {
                 if (VuUseGradient)
                 {
-                    DrawGradientVuArc(g, leftRect, startAngle, sweepAngle, maxSweep);
+                    DrawGradientVuArc(g, outerRect, startAngle, sweepAngle, maxSweep);
                 }
                 else
                 {
@@ -588,7 +588,7 @@ public sealed class InstrumentKnob : Control
                     {
                         vuPen.StartCap = LineCap.Round;
                         vuPen.EndCap = LineCap.Round;
-                        g.DrawArc(vuPen, leftRect, startAngle, sweepAngle);
+                        g.DrawArc(vuPen, outerRect, startAngle, sweepAngle);
                     }
                 }
             }
@@ -597,13 +597,13 @@ public sealed class InstrumentKnob : Control
         // Draw Left channel level on the inner arc
         if (leftLevel > 0.005f)
         {
-            // The left channel is drawn on rightRect, the inner path.
+            // The left channel is drawn on innerRect, the inner path.
             float sweepAngle = maxSweep * leftLevel;
             if (sweepAngle >= 0.5f)
             {
                 if (VuUseGradient)
                 {
-                    DrawGradientVuArc(g, rightRect, startAngle, sweepAngle, maxSweep);
+                    DrawGradientVuArc(g, innerRect, startAngle, sweepAngle, maxSweep);
                 }
                 else
                 {
@@ -612,7 +612,7 @@ public sealed class InstrumentKnob : Control
                     {
                         vuPen.StartCap = LineCap.Round;
                         vuPen.EndCap = LineCap.Round;
-                        g.DrawArc(vuPen, rightRect, startAngle, sweepAngle);
+                        g.DrawArc(vuPen, innerRect, startAngle, sweepAngle);
                     }
                 }
             }
@@ -640,7 +640,7 @@ public sealed class InstrumentKnob : Control
         for (int i = 0; i < segments; i++)
         {
             float segmentStart = startAngle + (i * segmentSweep);
-            float segmentLevel = (float)(i * segmentSweep) / maxSweep;
+            float segmentLevel = i * segmentSweep / maxSweep;
 
             Color segmentColor = GetVuColor(segmentLevel);
             // Round caps make neighbouring segments overlap by half the pen width; each segment's

@@ -84,7 +84,7 @@ namespace So2rGui
 			rbMp3Vbr = new RadioButton( );
 			rbMp3Cbr = new RadioButton( );
 			btnOk = new Button( );
-			button2 = new Button( );
+			btnCancel = new Button( );
 			tabControl1.SuspendLayout( );
 			tabPage1.SuspendLayout( );
 			groupBox3.SuspendLayout( );
@@ -896,22 +896,22 @@ namespace So2rGui
 			btnOk.UseVisualStyleBackColor = true;
 			btnOk.Click += btnOk_Click;
 			// 
-			// button2
+			// btnCancel
 			// 
-			button2.Location = new Point( 93, 377 );
-			button2.Name = "button2";
-			button2.Size = new Size( 75, 23 );
-			button2.TabIndex = 1;
-			button2.Text = "CANCEL";
-			button2.UseVisualStyleBackColor = true;
-			button2.Click += button2_Click;
+			btnCancel.Location = new Point( 93, 377 );
+			btnCancel.Name = "btnCancel";
+			btnCancel.Size = new Size( 75, 23 );
+			btnCancel.TabIndex = 1;
+			btnCancel.Text = "CANCEL";
+			btnCancel.UseVisualStyleBackColor = true;
+			btnCancel.Click += btnCancel_Click;
 			// 
 			// SettingsForm
 			// 
 			AutoScaleDimensions = new SizeF( 7F, 15F );
 			AutoScaleMode = AutoScaleMode.Font;
 			ClientSize = new Size( 702, 409 );
-			Controls.Add( button2 );
+			Controls.Add( btnCancel );
 			Controls.Add( btnOk );
 			Controls.Add( tabControl1 );
 			Name = "SettingsForm";
@@ -961,7 +961,7 @@ namespace So2rGui
 		private ComboBox cbBaud;
 		private ComboBox cbComPort;
 		private Button btnOk;
-		private Button button2;
+		private Button btnCancel;
 		private ToggleSwitch chkSingleEarMono;
 		private TabPage tabPage4;
 		private Button btnBrowseRecordingPath;

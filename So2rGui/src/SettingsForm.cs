@@ -263,7 +263,7 @@ namespace So2rGui
 			}
 		}
 
-		private void button2_Click( object sender, EventArgs e )
+		private void btnCancel_Click( object sender, EventArgs e )
 		{
 			// Closes without touching _cfg, so the edits are discarded.
 			Close( );

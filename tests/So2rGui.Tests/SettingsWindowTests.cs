@@ -141,10 +141,10 @@ public sealed class SettingsWindowTests
         RunProgram(find =>
         {
             // Scaled below its designed 23 px, a button is too short for Mono to draw its text.
-            buttonHeight = find("button2").Height;
+            buttonHeight = find("btnCancel").Height;
             ((NumericUpDown)find("numTcpPort")).Value = 4000;
             ((CheckBox)find("chkTcpEnabled")).Checked = false;
-            ((Button)find("button2")).PerformClick();
+            ((Button)find("btnCancel")).PerformClick();
         });
 
         Assert.Equal(before, File.ReadAllBytes(ConfigPath));
@@ -168,7 +168,7 @@ public sealed class SettingsWindowTests
             ((CheckBox)find("chkRecordingEnabled")).Checked = true;
             ((CheckBox)find("chkRotateRecording")).Checked = false;
             states.Add(State(find));
-            ((Button)find("button2")).PerformClick();
+            ((Button)find("btnCancel")).PerformClick();
         });
 
         Assert.Equal(new[] { "on,on,on,on,on", "off,off,off,off,off", "on,on,on,off,on" }, states);
