@@ -262,17 +262,17 @@ namespace PedalControl
             if (pttOn)
             {
                 // ACKT1 received: fire RadioPttChanged for the radio we were waiting for
-                int? ns;
+                int? pendingRadio;
                 lock (_stateLock)
                 {
-                    ns = _pendingTxRadioIdx;
+                    pendingRadio = _pendingTxRadioIdx;
                     _pendingTxRadioIdx = null;
                 }
                 // An ACKT1 with nothing pending, for instance after a release or panic, is ignored
                 // so a late confirmation cannot flag TX.
-                if (!ns.HasValue) return;
-                FireRadioPttChanged(0, ns.Value == 0);
-                FireRadioPttChanged(1, ns.Value == 1);
+                if (!pendingRadio.HasValue) return;
+                FireRadioPttChanged(0, pendingRadio.Value == 0);
+                FireRadioPttChanged(1, pendingRadio.Value == 1);
             }
         }
 

@@ -29,7 +29,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
     private readonly System.Collections.Generic.List<NetworkAudioFrameSource> _networkRxSources = [];
     private readonly System.Collections.Generic.List<NetworkAudioTransmitter> _networkTxSources = [];
     
-    // Local WASAPI sources for cleanup (items 10, 11)
+    // Local WASAPI sources for cleanup
     private WasapiInput _localInputA;
     private WasapiInput _localInputB;
     
@@ -277,7 +277,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
             
         var wasapiInput = new WasapiInput(deviceId, _cfg.SampleRate, _cfg.BufferMs);
         
-        // Save reference for cleanup (items 10, 11)
+        // Save reference for cleanup
         if (sourceName == "Input A")
             _localInputA = wasapiInput;
         else if (sourceName == "Input B")
@@ -395,7 +395,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
     
     private async Task CleanupResourcesAsync()
     {
-        // Item 6: Stop output first, then check provider recording, then dispose provider last
+        // Stop output first, then check provider recording, then dispose provider last
         try { _output?.Stop(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"Exception: {ex}"); }
 
         // Cleanup network RX sources
@@ -426,7 +426,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
         try { _output?.Dispose(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"Exception: {ex}"); }
         _output = null;
 
-        // Dispose local WASAPI sources (items 10, 11)
+        // Dispose local WASAPI sources
         try { _localInputA?.Dispose(); } catch { }
         try { _localInputB?.Dispose(); } catch { }
         _localInputA = null;
@@ -476,7 +476,7 @@ public sealed class AudioEngineService : IDisposable, IAsyncDisposable, IRxAudio
         try { _output?.Dispose(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"Exception: {ex}"); }
         _output = null;
 
-        // Dispose local WASAPI sources (items 10, 11)
+        // Dispose local WASAPI sources
         try { _localInputA?.Dispose(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"Exception: {ex}"); }
         try { _localInputB?.Dispose(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"Exception: {ex}"); }
         _localInputA = null;

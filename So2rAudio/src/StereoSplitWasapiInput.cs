@@ -85,8 +85,7 @@ internal sealed class StereoSplitWasapiInput : IDisposable
 
         // High-water mark in native stereo bytes
         int bytesPerNativeFrame = (_cap.WaveFormat.BitsPerSample / 8) * _cap.WaveFormat.Channels;
-        // Derived here but never read in the code shown; the BufferedWaveProvider drops overflow
-        // on its own.
+        // Derived here but never read; the BufferedWaveProvider drops overflow on its own.
         _captureHighWaterBytes = (nativeRate * bufferMs / 1000) * bytesPerNativeFrame * 2;
 
         // Each ring holds two buffer periods per channel, so a packet that yields more than one

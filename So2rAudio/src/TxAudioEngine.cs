@@ -40,12 +40,11 @@ public sealed class TxAudioEngine : IDisposable
             // keep the sum within full scale.
             if (micSample.WaveFormat.Channels != 1)
             {
-                ISampleProvider monoMixer = new StereoToMonoSampleProvider(micSample)
+                preDspMonoSource = new StereoToMonoSampleProvider(micSample)
                 {
                     LeftVolume = 0.5f,
                     RightVolume = 0.5f
                 };
-                preDspMonoSource = monoMixer;
             }
             else
             {
